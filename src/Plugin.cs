@@ -1546,7 +1546,7 @@ namespace NorriRio
             if (color != null && color.CanWrite && color.PropertyType == typeof(Color))
                 color.SetValue(nameText, team == Team.Wolves ? Color.white :
                     team == Team.Slimes ? TeamColor(Team.Slimes) :
-                    team == Team.Draugr ? Color.white : Color.white);
+                    team == Team.Draugr ? TeamColor(Team.Draugr) : Color.white);
         }
 
         private static bool Matches(Skills.SkillType type, string name) =>
