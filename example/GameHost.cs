@@ -142,8 +142,10 @@ namespace Example
         public bool Type(string text)
         {
             TMP_InputField field = UnityEngine.Object.FindObjectsOfType<TMP_InputField>().FirstOrDefault();
-            if (field != null) field.text = text;
-            return field != null;
+            if (field == null) return false;
+            field.text = text;
+            EngineLoop.Step(Frame);
+            return true;
         }
 
         public void Walk(float x, float z) => Local.transform.position = new Vector3(x, 0f, z);

@@ -34,6 +34,7 @@ public class HitData
     public bool m_ranged;
     public Skills.SkillType m_skill;
 
+    public HitData Clone() => (HitData)MemberwiseClone();
     public bool HaveAttacker() => !m_attacker.IsNone();
     public Character GetAttacker() => Character.GetAllCharacters().Find(character => character.GetZDOID() == m_attacker);
 
@@ -61,7 +62,11 @@ public class Skills
     private readonly Dictionary<SkillType, float> m_levels = new Dictionary<SkillType, float>();
 
     /// <summary>Each use raises the level by its factor, up to 100.</summary>
-    public void RaiseSkill(SkillType skill, float factor = 1f) => m_levels[skill] = Mathf.Min(100f, GetSkillLevel(skill) + factor);
+    public void RaiseSkill(SkillType skill, float factor = 1f)
+    {
+        m_levels.TryGetValue(skill, out float level);
+        m_levels[skill] = Mathf.Min(100f, level + factor);
+    }
 
     public float GetSkillLevel(SkillType skill) => m_levels.TryGetValue(skill, out float level) ? level : 0f;
 }
@@ -258,8 +263,9 @@ public class Character : MonoBehaviour
             (m_seman.AddStatusEffect("Burning".GetStableHashCode(), true) as SE_Burning)?.AddFireDamage(hit.m_damage.m_fire);
         if (hit.m_damage.m_spirit > 0f)
             (m_seman.AddStatusEffect("Burning".GetStableHashCode(), true) as SE_Burning)?.AddSpiritDamage(hit.m_damage.m_spirit);
-        hit.m_damage.m_poison = hit.m_damage.m_fire = hit.m_damage.m_spirit = 0f;
-        ApplyDamage(hit, true, true);
+        HitData direct = hit.Clone();
+        direct.m_damage.m_poison = direct.m_damage.m_fire = direct.m_damage.m_spirit = 0f;
+        ApplyDamage(direct, true, true);
     }
 
     public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)

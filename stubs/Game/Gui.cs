@@ -206,10 +206,10 @@ public class UnifiedPopup : MonoBehaviour
         PopupBase popup = popupStack.Peek();
         headerText.text = popup.header;
         bodyText.text = popup.text;
+        popupUIParent.SetActive(true);
         if (popup is YesNoPopup yesNo) ShowYesNo(yesNo);
         else if (popup is TextEntryPopup entry) ShowTextEntry(entry);
         else if (popup is WarningPopup warning) ShowWarning(warning);
-        popupUIParent.SetActive(true);
         Update();
     }
 
