@@ -38,7 +38,7 @@ namespace Example
             GameObject game = new GameObject("Game");
             Net = game.AddComponent<ZNet>();
             Net.m_isServer = server;
-            Net.m_world = new World { m_uid = worldId, m_name = "Example" };
+            Net.m_world = new World { m_uid = worldId };
             game.AddComponent<ZoneSystem>().m_locationIcons["StartTemple"] = Vector3.zero;
             ObjectDB db = game.AddComponent<ObjectDB>();
             db.m_StatusEffects.AddRange(new[] { Effect<SE_Poison>("Poison", 10f), Effect<SE_Burning>("Burning", 5f),
@@ -52,7 +52,7 @@ namespace Example
             game.AddComponent<Console>();
             game.AddComponent<MessageHud>();
             game.AddComponent<GameCamera>();
-            if (!server) Server = Connect("server", HostUid, ZDOID.None, null);
+            if (!server) Server = Connect("server", HostUid, ZDOID.None);
 
             Local = Spawn("Host", userId, ZNet.GetUID(), new Vector3(spawnX, 0f, spawnZ), 101L);
             Net.LocalPlayerCharacterID = Local.GetZDOID();
@@ -87,10 +87,10 @@ namespace Example
             return player;
         }
 
-        private ZRpc Connect(string hostName, long uid, ZDOID character, string name)
+        private ZRpc Connect(string hostName, long uid, ZDOID character)
         {
             ZRpc local = ZRpc.Connect(out ZRpc remote);
-            Net.OnNewConnection(new ZNetPeer(new ZSocket(hostName), local) { m_uid = uid, m_characterID = character, m_playerName = name });
+            Net.OnNewConnection(new ZNetPeer(new ZSocket(hostName), local) { m_uid = uid, m_characterID = character });
             return remote;
         }
 
@@ -104,7 +104,7 @@ namespace Example
             hostName = hostName ?? "Steam_7656119000000" + uid;
             ZDOID character = new ZDOID(uid, 1u);
             Player avatar = Spawn(name, hostName, uid, new Vector3(x, 0f, z), 200L + uid);
-            ZRpc remote = Connect(hostName, uid, character, name);
+            ZRpc remote = Connect(hostName, uid, character);
             remote.m_onReceive = (method, args) => System.Console.WriteLine("-> " + name + ": " + method + "(" + string.Join(", ", args) + ")");
             _remotes[name] = (Net.GetPeer(uid), remote, avatar);
             return remote;
@@ -117,8 +117,6 @@ namespace Example
             ZDOMan.instance.DestroyZDO(remote.Avatar.GetComponent<ZNetView>().GetZDO());
             UnityEngine.Object.Destroy(remote.Avatar.gameObject);
         }
-
-        public Player Avatar(string name) => _remotes[name].Avatar;
 
         public void Wait(float seconds)
         {

@@ -121,6 +121,10 @@ namespace Tests
             HitData blow = Hit(Local.GetZDOID(), slash: 10f);
             target.Damage(blow);
             Assert.Equal(11f, blow.m_damage.m_slash, 3);
+
+            Plugin.Instance.SetLocalTeam(Team.Slimes, replace: true);
+            Assert.False(HasEffect("PTR_Team_Wolves"));
+            Assert.True(HasEffect("PTR_Team_Slimes"));
         }
 
         [Fact]

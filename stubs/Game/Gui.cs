@@ -257,20 +257,16 @@ public class Terminal : MonoBehaviour
     public class ConsoleEventArgs
     {
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
     }
 
     public class ConsoleCommand
     {
-        public readonly string Command, Description;
         private readonly ConsoleEvent m_action;
 
         /// <summary>Registers the command under its name, replacing one of the same name.</summary>
         public ConsoleCommand(string command, string description, ConsoleEvent action)
         {
-            Command = command;
-            Description = description;
             m_action = action;
             commands[command.ToLowerInvariant()] = this;
         }
@@ -296,7 +292,7 @@ public class Terminal : MonoBehaviour
         string[] args = text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         if (args.Length == 0) return;
         if (commands.TryGetValue(args[0].ToLowerInvariant(), out ConsoleCommand command))
-            command.RunAction(new ConsoleEventArgs { Args = args, FullLine = text, Context = this });
+            command.RunAction(new ConsoleEventArgs { Args = args, Context = this });
         else AddString("Unknown command: " + args[0]);
     }
 }

@@ -22,7 +22,6 @@ public static class StringExtensionMethods
 public class World
 {
     public long m_uid;
-    public string m_name;
 }
 
 public struct ZDOID : IEquatable<ZDOID>
@@ -139,7 +138,6 @@ public class ZNetPeer
     public readonly ZSocket m_socket;
     public long m_uid;
     public ZDOID m_characterID;
-    public string m_playerName;
 
     public ZNetPeer(ZSocket socket, ZRpc rpc)
     {

@@ -153,10 +153,6 @@ namespace UnityEngine
         public Vector3 localEulerAngles;
         public Quaternion localRotation = Quaternion.identity;
 
-        public Transform parent => m_parent;
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
-
         public void SetParent(Transform parent, bool worldPositionStays = true)
         {
             m_parent?.m_children.Remove(this);
