@@ -13,9 +13,8 @@ namespace NorriRio
     /// </summary>
     internal sealed class RouletteUI : MonoBehaviour
     {
-        private static readonly Team[] Teams = { Team.Slimes, Team.Wolves, Team.Draugr };
         private const float SpinSpeed = 540f, MinimumSpin = 1f, LandSeconds = 2f, CloseDelay = 3f;
-        private readonly Sprite[] _icons = new Sprite[Teams.Length];
+        private readonly Sprite[] _icons = new Sprite[Teams.All.Length];
         private bool _iconsRead;
         private GameObject _root;
         private RectTransform _wheel;
@@ -92,7 +91,7 @@ namespace NorriRio
                 _landStart = now;
                 _landFrom = _angle;
                 // One more full turn, then the team's place comes under the pointer at the top.
-                _landTo = _angle + 360f + Mathf.Repeat(Array.IndexOf(Teams, _target) * 120f - _angle, 360f);
+                _landTo = _angle + 360f + Mathf.Repeat(Array.IndexOf(Teams.All, _target) * 120f - _angle, 360f);
             }
             if (_landStart >= 0f)
             {
@@ -128,13 +127,13 @@ namespace NorriRio
             canvas.sortingOrder = 100;
             Label(_root.transform, "Рулетка команд", new Vector2(0f, 230f), 40f);
             _wheel = Place(new GameObject("Wheel", typeof(RectTransform)), _root.transform, Vector2.zero, new Vector2(300f, 300f));
-            for (int i = 0; i < Teams.Length; i++)
+            for (int i = 0; i < Teams.All.Length; i++)
             {
-                double angle = i * 2 * Math.PI / Teams.Length;
-                Image icon = new GameObject("Icon" + Teams[i], typeof(RectTransform), typeof(Image)).GetComponent<Image>();
+                double angle = i * 2 * Math.PI / Teams.All.Length;
+                Image icon = new GameObject("Icon" + Teams.All[i], typeof(RectTransform), typeof(Image)).GetComponent<Image>();
                 Place(icon.gameObject, _wheel, new Vector2(110f * (float)Math.Sin(angle), 110f * (float)Math.Cos(angle)), new Vector2(64f, 64f));
-                icon.sprite = GetTeamIcon(Teams[i]);
-                Label(icon.transform, Plugin.TeamName(Teams[i]), new Vector2(0f, -48f), 22f).color = Plugin.TeamColor(Teams[i]);
+                icon.sprite = GetTeamIcon(Teams.All[i]);
+                Label(icon.transform, Plugin.TeamName(Teams.All[i]), new Vector2(0f, -48f), 22f).color = Plugin.TeamColor(Teams.All[i]);
             }
             _status = Label(_root.transform, "", new Vector2(0f, -190f), 26f);
             _spin = MakeButton("Крутить", new Vector2(0f, -240f), Spin);
@@ -173,12 +172,12 @@ namespace NorriRio
 
         internal Sprite GetTeamIcon(Team team)
         {
-            int index = Array.IndexOf(Teams, team);
+            int index = Array.IndexOf(Teams.All, team);
             if (index < 0) return null;
             if (!_iconsRead)
             {
                 _iconsRead = true;
-                for (int i = 0; i < Teams.Length; i++) _icons[i] = ReadIcon(Teams[i].ToString());
+                for (int i = 0; i < Teams.All.Length; i++) _icons[i] = ReadIcon(Teams.All[i].ToString());
             }
             return _icons[index];
         }

@@ -11,4 +11,10 @@ namespace NorriRio
         Wolves = 2,
         Draugr = 3
     }
+
+    internal static class Teams
+    {
+        /// <summary>The three teams in value order, which is also the wheel's order.</summary>
+        internal static readonly Team[] All = { Team.Slimes, Team.Wolves, Team.Draugr };
+    }
 }

@@ -66,7 +66,7 @@ namespace NorriRio
             if (words.Length < 2) return Usage;
             string name = string.Join(" ", words, 0, words.Length - 1);
             Team team = Team.None;
-            foreach (Team candidate in new[] { Team.Slimes, Team.Wolves, Team.Draugr })
+            foreach (Team candidate in Teams.All)
                 if (candidate.ToString().Equals(words[words.Length - 1], StringComparison.OrdinalIgnoreCase)) team = candidate;
             if (team == Team.None) return "Неизвестная команда: " + words[words.Length - 1] + ". " + Usage;
 

@@ -12,7 +12,6 @@ namespace NorriRio
     /// </summary>
     internal static class TeamEffects
     {
-        private static readonly Team[] Teams = { Team.Slimes, Team.Wolves, Team.Draugr };
         private static readonly float[] AbilitySeconds = { Plugin.CloudDurationSeconds, 12f, 10f };
 
         private static readonly string[] Passives =
@@ -42,7 +41,7 @@ namespace NorriRio
         /// </summary>
         internal static void Register(ObjectDB db)
         {
-            foreach (Team team in Teams)
+            foreach (Team team in Teams.All)
                 for (int ability = 0; ability < 2; ability++)
                 {
                     string name = ability == 1 ? AbilityName(team) : PassiveName(team);
@@ -73,7 +72,7 @@ namespace NorriRio
         {
             KeyCode key = Plugin.AbilityKey == null ? KeyCode.None : Plugin.AbilityKey.Value;
             string ability = "Способность (" + (key == KeyCode.None ? "клавиша не задана" : key.ToString()) + ", перезарядка 20 мин): ";
-            foreach (Team team in Teams)
+            foreach (Team team in Teams.All)
             {
                 int index = (int)team - 1;
                 if (effect.name == PassiveName(team)) effect.m_tooltip = Passives[index] + "\n" + ability + Abilities[index];
@@ -88,7 +87,7 @@ namespace NorriRio
         {
             SEMan effects = player?.GetSEMan();
             if (effects == null) return;
-            foreach (Team other in Teams)
+            foreach (Team other in Teams.All)
                 if (other != team) effects.RemoveStatusEffect(PassiveName(other).GetStableHashCode(), true);
             if (team != Team.None && !effects.HaveStatusEffect(PassiveName(team).GetStableHashCode()))
                 effects.AddStatusEffect(PassiveName(team).GetStableHashCode());
