@@ -72,7 +72,7 @@ namespace NorriRio
         private const int CreateGroup = 1, SearchGroups = 2, JoinGroup = 3, LeaveGroup = 4;
         private static readonly Dictionary<long, string> GroupNames = new Dictionary<long, string>();
         private static GroupFile _groups;
-        private static string _groupsPath, _ownGroup;
+        private static string _groupsPath, _ownGroup, _hostGroupAccount;
         private static bool _groupLeader;
         private static YesNoPopup _groupMenuPopup;
         private static GameObject _groupRows;
@@ -314,7 +314,7 @@ namespace NorriRio
             _session++;
             RemoteTeams.Clear();
             _groups = null; _groupsPath = null;
-            GroupNames.Clear(); _ownGroup = null; _groupLeader = false; _groupMenuPopup = null;
+            GroupNames.Clear(); _ownGroup = null; _groupLeader = false; _groupMenuPopup = null; _hostGroupAccount = null;
             _rosterPath = null;
             Roster.Clear();
             if (Instance != null) Instance._rosterCharacter = ZDOID.None;
@@ -479,7 +479,7 @@ namespace NorriRio
 
         /// <summary>
         /// Runs every 2 s. A client reports to the server, which answers with its roster result.
-        /// The host has no server connection, so it resolves its own roster directly.
+        /// The host has no server connection, so it resolves its own roster and group directly.
         /// </summary>
         private void BroadcastTeam()
         {
@@ -490,6 +490,9 @@ namespace NorriRio
                 long localUid = ZNet.GetUID();
                 if (TryCharacter(localUid, out ZDOID localRequestedCharacter, out ZDO localCharacterData) && LoadRoster())
                 {
+                    string groupAccount = GroupAccount(localUid);
+                    if (groupAccount != null && groupAccount != _hostGroupAccount && SendGroupTags())
+                        _hostGroupAccount = groupAccount;
                     string account = Account(localUid);
                     if (string.IsNullOrEmpty(account)) return;
                     Roster.TryGetValue(account, out Team rosterTeam);

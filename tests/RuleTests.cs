@@ -294,6 +294,15 @@ namespace Tests
         }
 
         [Fact]
+        public void HostReadsItsStoredGroupWithNoPeer()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(GroupsPath));
+            File.WriteAllText(GroupsPath, "{\"Groups\":[{\"Name\":\"Vikings\",\"Leader\":\"" + HostAccount + "\",\"Members\":[\"" + HostAccount + "\"]}]}");
+            Start();
+            Assert.EndsWith("Vikings</size></color>", Local.GetHoverName());
+        }
+
+        [Fact]
         public void TeamCommandChecksAdminsAndExpires()
         {
             Start();
