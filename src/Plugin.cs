@@ -508,7 +508,7 @@ namespace NorriRio
         /// a remote uid needs a ready peer. It succeeds only if the ZDO exists and is owned by that
         /// uid, which ties the character to the connection claiming it.
         /// </summary>
-        private static bool TryCharacter(long uid, out ZDOID id, out ZDO zdo)
+        internal static bool TryCharacter(long uid, out ZDOID id, out ZDO zdo)
         {
             ZNet network = ZNet.instance;
             ZNetPeer peer = uid == ZNet.GetUID() ? null : network.GetPeer(uid);

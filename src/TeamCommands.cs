@@ -73,9 +73,8 @@ namespace NorriRio
             ZNet network = ZNet.instance;
             int index = network.GetPlayerList().FindIndex(info => string.Equals(info.m_name, name, StringComparison.OrdinalIgnoreCase));
             long uid = index < 0 ? 0L : network.GetPlayerList()[index].m_characterID.UserID;
-            ZNetPeer peer = network.GetPeer(uid);
-            ZDOID character = uid == ZNet.GetUID() ? network.LocalPlayerCharacterID :
-                peer != null && peer.IsReady() ? peer.m_characterID : ZDOID.None;
+            // Only the character id is taken here; its ownership is checked on confirm.
+            Plugin.TryCharacter(uid, out ZDOID character, out _);
             if (character.IsNone()) return "Игрок " + name + " не найден.";
 
             Assignments.RemoveAll(assignment => assignment.Admin == admin);
