@@ -611,12 +611,12 @@ namespace NorriRio
         private void PlayAbility(Team team, ZDOID caster, Vector3 center, float damage)
         {
             Player player = Player.m_localPlayer;
-            bool caveCaster = player != null && player.GetZDOID() == caster;
+            bool localCaster = player != null && player.GetZDOID() == caster;
             // The Slimes cloud runs on every machine that receives it. Each machine damages only
             // characters it owns (target.IsOwner()), so every target is hit once, by its owner.
             if (team == Team.Slimes)
             {
-                if (caveCaster)
+                if (localCaster)
                     TeamEffects.Ability(player, team);
                 StartCoroutine(CloudDamage(caster, center, damage, _session));
             }
@@ -624,12 +624,12 @@ namespace NorriRio
             {
                 // The Wolves buff lasts 12 s. It reaches the caster and any local Wolves player
                 // within 20 m of the cast point.
-                if (team == Team.Wolves && (caveCaster || Vector3.Distance(player.transform.position, center) <= 20f))
+                if (team == Team.Wolves && (localCaster || Vector3.Distance(player.transform.position, center) <= 20f))
                 {
                     _wolfBuffEnd = Time.time + 12f;
                     TeamEffects.Ability(player, team);
                 }
-                else if (team == Team.Draugr && caveCaster)
+                else if (team == Team.Draugr && localCaster)
                 {
                     _draugrGuardEnd = Time.time + 10f;
                     TeamEffects.Ability(player, team);
