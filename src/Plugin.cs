@@ -368,7 +368,7 @@ namespace NorriRio
                     }
                     // Nothing is synced until the peer's character is confirmed as owned by it and
                     // the roster file has loaded.
-                    if (!TryCharacter(peer.m_uid, out ZDOID requestedCharacter, out ZDO requestedCharacterData) || !LoadRoster())
+                    if (!TryCharacter(peer.m_uid, out ZDOID character, out ZDO characterData) || !LoadRoster())
                         return;
                     string groupAccount = GroupAccount(peer.m_uid);
                     // Group tags are re-sent only when the resolved account changes, and the
@@ -379,17 +379,17 @@ namespace NorriRio
                     string account = Account(peer.m_uid);
                     if (string.IsNullOrEmpty(account)) return;
                     Roster.TryGetValue(account, out Team rosterTeam);
-                    SyncRosterTeam(peer.m_uid, requestedCharacterData, rosterTeam);
-                    SendRosterResult(peer.m_uid, requestedCharacter, rosterTeam, false);
-                    (string, long) cooldownKey = (account,
-                        requestedCharacterData.GetLong(ZDOVars.s_playerID, 0L));
-                    long persisted = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                    SyncRosterTeam(peer.m_uid, characterData, rosterTeam);
+                    SendRosterResult(peer.m_uid, character, rosterTeam, false);
+                    (string Account, long Character) cooldownKey = (account,
+                        characterData.GetLong(ZDOVars.s_playerID, 0L));
+                    long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                     // A client-supplied cooldown is accepted only if it lies in the future and no
                     // more than 1200 s (the 20-minute cooldown) ahead. Math.Max means it can never
                     // shorten the server's own record. For example, with now = 1000, a value of
                     // 2100 is kept and 2300 is ignored. A profile id of 0 means the character data
                     // is not loaded yet.
-                    if (cooldownKey.Item2 != 0L && cooldown > persisted && cooldown <= persisted + 1200L)
+                    if (cooldownKey.Character != 0L && cooldown > now && cooldown <= now + 1200L)
                     {
                         Cooldowns.TryGetValue(cooldownKey, out long recorded);
                         Cooldowns[cooldownKey] = Math.Max(recorded, cooldown);
@@ -488,7 +488,7 @@ namespace NorriRio
             if (network.IsServer())
             {
                 long localUid = ZNet.GetUID();
-                if (TryCharacter(localUid, out ZDOID localRequestedCharacter, out ZDO localCharacterData) && LoadRoster())
+                if (TryCharacter(localUid, out ZDOID localCharacter, out ZDO localCharacterData) && LoadRoster())
                 {
                     string groupAccount = GroupAccount(localUid);
                     if (groupAccount != null && groupAccount != _hostGroupAccount && SendGroupTags())
@@ -497,7 +497,7 @@ namespace NorriRio
                     if (string.IsNullOrEmpty(account)) return;
                     Roster.TryGetValue(account, out Team rosterTeam);
                     SyncRosterTeam(localUid, localCharacterData, rosterTeam);
-                    ReceiveRosterResult(localRequestedCharacter, rosterTeam, false);
+                    ReceiveRosterResult(localCharacter, rosterTeam, false);
                 }
             }
             else network.GetServerRPC()?.Invoke(TeamReport, ReadCooldown());
