@@ -228,7 +228,7 @@ namespace NorriRio
         private void InstallHooks()
         {
             Hook(typeof(ZNet), "Awake", postfix: nameof(ResetSession));
-            Hook(typeof(ZNet), "OnNewConnection", postfix: nameof(RegisterTeamCommands), firstParam: typeof(ZNetPeer));
+            Hook(typeof(ZNet), "OnNewConnection", postfix: nameof(RegisterPeer), firstParam: typeof(ZNetPeer));
             Hook(typeof(ZNet), "Disconnect", postfix: nameof(PeerDisconnected), firstParam: typeof(ZNetPeer));
             Hook(typeof(ObjectDB), "Awake", postfix: nameof(ObjectDBReady));
             Hook(typeof(ObjectDB), "CopyOtherDB", postfix: nameof(ObjectDBReady));
@@ -1180,7 +1180,7 @@ namespace NorriRio
             return Team.None;
         }
 
-        private static void RegisterTeamCommands(ZNetPeer __0)
+        private static void RegisterPeer(ZNetPeer __0)
         {
             TeamCommands.RegisterPeer(__0);
             RegisterGameplayPeer(__0);
