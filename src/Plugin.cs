@@ -1483,8 +1483,7 @@ namespace NorriRio
                         if (pin == null || data == null) continue;
                         FieldInfo characterField = AccessTools.Field(data.GetType(), "m_characterID");
                         if (characterField == null) continue;
-                        object characterValue = characterField.GetValue(data);
-                        if (!(characterValue is ZDOID id)) continue;
+                        if (!(characterField.GetValue(data) is ZDOID id)) continue;
                         ColorRemotePin(pin, id.UserID);
                     }
                     return;
