@@ -1546,9 +1546,7 @@ namespace NorriRio
             if (nameText == null) return;
             PropertyInfo color = AccessTools.Property(nameText.GetType(), "color");
             if (color != null && color.CanWrite && color.PropertyType == typeof(Color))
-                color.SetValue(nameText, team == Team.Wolves ? Color.white :
-                    team == Team.Slimes ? TeamColor(Team.Slimes) :
-                    team == Team.Draugr ? TeamColor(Team.Draugr) : Color.white);
+                color.SetValue(nameText, team == Team.None ? Color.white : TeamColor(team));
         }
 
         private static bool Matches(Skills.SkillType type, string name) =>
