@@ -1834,7 +1834,7 @@ namespace NorriRio
                     Vector2 delta = new Vector2(p.x - temple.x, p.z - temple.z);
                     // A new roll happens only within 35 m of StartTemple, measured horizontally
                     // (squared limit 1225). Outside that radius the result stays Team.None.
-                    if (delta.sqrMagnitude <= 35f * 35f)
+                    if (delta.sqrMagnitude <= SpawnGate.TempleRadius * SpawnGate.TempleRadius)
                     {
                         result = PickTeam(Roster.Values, count => UnityEngine.Random.Range(0, count));
                         // If the roster cannot be written, the roll does not count, so a team is

@@ -14,7 +14,7 @@ namespace NorriRio
     /// </summary>
     internal sealed class SpawnGate
     {
-        private const float TempleRadius = 35f;
+        internal const float TempleRadius = 35f;
 
         public bool Pending { get; private set; }
 
