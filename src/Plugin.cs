@@ -819,12 +819,12 @@ namespace NorriRio
         /// </summary>
         private static string GroupAccount(long uid)
         {
-            if (!TryCharacter(uid, out ZDOID id, out ZDO z)) return null;
+            if (!TryCharacter(uid, out ZDOID id, out ZDO zdo)) return null;
             if (uid == ZNet.GetUID()) { Splatform.PlatformUserID local = UserInfo.GetLocalUser().UserId; if (local.IsValid) return local.ToString(); }
             else foreach (ZNet.PlayerInfo info in ZNet.instance.GetPlayerList())
                     if (info.m_characterID == id && info.m_userInfo.m_id.IsValid)
                         return info.m_userInfo.m_id.ToString();
-            long profile = z.GetLong(ZDOVars.s_playerID, 0L);
+            long profile = zdo.GetLong(ZDOVars.s_playerID, 0L);
             return profile == 0L ? null : "profile:" + profile.ToString(CultureInfo.InvariantCulture);
         }
 
