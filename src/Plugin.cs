@@ -255,7 +255,7 @@ namespace NorriRio
             Hook(typeof(SEMan), "ApplyStatusEffectSpeedMods", postfix: nameof(WolfSpeed));
             Hook(typeof(SEMan), nameof(SEMan.AddStatusEffect), nameof(BlockNegativeStatus), null, typeof(int));
             Hook(typeof(SEMan), "ModifyRunStaminaDrain", postfix: nameof(RunDrain));
-            Hook(typeof(SEMan), "ModifyHealthRegen", postfix: nameof(FoodRegen));
+            Hook(typeof(SEMan), "ModifyHealthRegen", postfix: nameof(HealthRegen));
             Hook(typeof(SEMan), "ModifySwimStaminaUsage", postfix: nameof(SwimDrain));
             // The finalizer restores the jump force even if Jump throws.
             Hook(typeof(Character), "Jump", nameof(JumpBefore), finalizer: nameof(JumpAfter));
@@ -1606,7 +1606,7 @@ namespace NorriRio
             if (team == Team.Slimes && __3) __1 *= 1.1f;
         }
 
-        private static void FoodRegen(SEMan __instance, ref float __0)
+        private static void HealthRegen(SEMan __instance, ref float __0)
         {
             Player player = Player.m_localPlayer;
             if (player != null && __instance == player.GetSEMan() && LocalTeam == Team.Draugr)
